@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace server
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            IPAddress ipAd = IPAddress.Parse("203.0.113.10"); 
+            TcpListener myList = new TcpListener(ipAd, 2200);  
+            myList.Start();  
+            while(true)
+            {
+                Socket S = myList.AcceptSocket();  
+                NetworkStream strm = new NetworkStream(S);  
+                int recv = 0;  
+                int length = 1024;  
+                byte[] buf = new byte[length];
+                lock (S)
+                {
+                    Stream sw = File.OpenWrite("C:\\face.jpg");
+                    while (true)  
+                    {
+                        recv = strm.Read(buf, 0, length);
+                        sw.Write(buf,0,recv);  
+                        if (recv == 0) // the client has disconnected from the server
+                        {  
+                            Console.WriteLine("1");
+                            break; 
+                        }  
+
+                        Stream fout = File.OpenRead("out.txt");
+                        byte[] buf2 = new byte[fout.Length];
+                        fout.Read(buf2, 0, (int)fout.Length);
+                        strm.Write(buf2,0,buf2.GetLength(0));
+                    }
+                    
+                    sw.Close();
+                }
+
+                S = null;
+                Thread.Sleep(1000);
+            }
+        }
+    }
+}
