@@ -10,7 +10,7 @@ namespace server
     {
         static void Main(string[] args)
         {
-            IPAddress ipAd = IPAddress.Parse("203.0.113.10"); 
+            IPAddress ipAd = IPAddress.Parse(args.Length > 0 ? args[0] : "203.0.113.10"); 
             TcpListener myList = new TcpListener(ipAd, 2200);  
             myList.Start();  
             while(true)
