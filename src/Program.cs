@@ -22,7 +22,7 @@ namespace server
                 byte[] buf = new byte[length];
                 lock (S)
                 {
-                    Stream sw = File.OpenWrite("C:\\face.jpg");
+                    Stream sw = File.Create("C:\\face.jpg");
                     while (true)  
                     {
                         recv = strm.Read(buf, 0, length);

@@ -18,7 +18,7 @@ void Check(string name, bool ok)
 }
 try
 {
-    foreach (int size in new[] { 5000 })
+    foreach (int size in new[] { 5000, 1000, 0 })
     {
         byte[] sent = new byte[size], buf = new byte[4096];
         Random.Shared.NextBytes(sent);
@@ -33,7 +33,7 @@ try
         client.Client.ReceiveTimeout = 500;
         try { for (int n; (n = client.Client.Receive(buf)) > 0;) reply.Write(buf, 0, n); }
         catch (SocketException) { }
-        Check(size + " bytes: answer", Encoding.UTF8.GetString(reply.ToArray()).StartsWith(outText));
+        Check(size + " bytes: answer", size > 0 ? Encoding.UTF8.GetString(reply.ToArray()).StartsWith(outText) : reply.Length == 0);
         byte[]? stored = null;
         for (int i = 0; stored == null && i < 50; i++)
             try { stored = File.ReadAllBytes(dir + "/C:\\face.jpg"); }
