@@ -23,7 +23,7 @@ namespace server
                 lock (S)
                 {
                     Stream sw = File.Create("C:\\face.jpg");
-                    while (true)  
+                    try { while (true)  
                     {
                         recv = strm.Read(buf, 0, length);
                         sw.Write(buf,0,recv);  
@@ -33,12 +33,12 @@ namespace server
                             break; 
                         }  
 
-                        Stream fout = File.OpenRead("out.txt");
+                        using Stream fout = File.OpenRead("out.txt");
                         byte[] buf2 = new byte[fout.Length];
                         fout.Read(buf2, 0, (int)fout.Length);
                         strm.Write(buf2,0,buf2.GetLength(0));
                     }
-                    
+                    } catch (IOException) { }
                     sw.Close();
                 }
 
