@@ -11,11 +11,11 @@ namespace server
         static void Main(string[] args)
         {
             IPAddress ipAd = IPAddress.Parse(args.Length > 0 ? args[0] : "203.0.113.10"); 
-            TcpListener myList = new TcpListener(ipAd, 2200);  
-            myList.Start();  
+            TcpListener listener = new TcpListener(ipAd, 2200);  
+            listener.Start();  
             while(true)
             {
-                Socket S = myList.AcceptSocket();  
+                Socket S = listener.AcceptSocket();  
                 NetworkStream strm = new NetworkStream(S);  
                 int recv = 0;  
                 int length = 1024;  
