@@ -1,4 +1,4 @@
-// Runs the built server on 127.0.0.1 in a new folder and uploads to it as a client.
+// Runs the built server on 127.0.0.1 in a new folder and uploads to it.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Sockets;
