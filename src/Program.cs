@@ -34,9 +34,9 @@ namespace server
                         }  
 
                         using Stream fout = File.OpenRead("out.txt");
-                        byte[] buf2 = new byte[fout.Length];
-                        fout.Read(buf2, 0, (int)fout.Length);
-                        strm.Write(buf2,0,buf2.GetLength(0));
+                        byte[] reply = new byte[fout.Length];
+                        fout.Read(reply, 0, (int)fout.Length);
+                        strm.Write(reply,0,reply.GetLength(0));
                     }
                     } catch (IOException) { }
                     sw.Close();
